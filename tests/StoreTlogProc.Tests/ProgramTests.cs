@@ -104,8 +104,11 @@ namespace StoreTlogProc.Tests
         }
 
         [Fact]
-        public void StandaloneUpcNotOnFileFails()
+        public void MissingFileWarnsAndStandaloneUpcNotOnFileFails()
         {
+            var missing = Run("-f nofile.dat");
+            Assert.Equal(0, missing.Code);
+            Assert.Contains("nofile.dat was not copied", missing.Output);
             var (code, output) = Run("-f nofile.dat", "0000000000777");
             Assert.Equal(255, code);
             Assert.Contains("Settings.Shared.Dw_IbmTlogStandaloneTransactionUpc '0000000000777' is not on file", output);
