@@ -49,6 +49,7 @@ namespace StoreTlogProc.Tests
         static readonly string Sales = Line(Header(0, 2612110900), Item(111, 250, 0), Extension(2), Item(111, 10, 1), Item(2010000000, 75, 0)) +
             Line(Header(0, 2612110910), Item(333, 500, 0), Item(111, 250, 8)) + Line(Header(12, 2612110920), Item(333, 500, 2)) +
             Line(Header(16, 2612110930), Item(111, 999, 0)) + Line(Header(18, 2612110940, 1500, 200));
+
         (int Code, string Output) Run(string args, string upc = "0000000000999", string controller = "")
         {
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "StoreTlogProc.dll.config"), File.ReadAllText(db.Sql + "../App.config").Replace("14330", db.Port.ToString()).Replace("0000000000999", upc).Replace("/tmp/tlog", db.Dir));
