@@ -59,10 +59,10 @@ namespace CydeRex.Store
         static int DoWork(ConsoleApp ca)
         {
             var quitTime = DateTime.Now.AddMinutes(5);
-            Func<bool> keepTrying = () => { return DateTime.Now > quitTime; };
+            Func<bool> timedOut = () => { return DateTime.Now > quitTime; };
 
-            using (SqlConnection appCn = MsSqlUtils.WaitForSqlConnection(App.Instance.Connection.AppConnectString, keepTrying))
-            using (SqlConnection dwCn = MsSqlUtils.WaitForSqlConnection(App.Instance.Connection.DwConnectString, keepTrying))
+            using (SqlConnection appCn = MsSqlUtils.WaitForSqlConnection(App.Instance.Connection.AppConnectString, timedOut))
+            using (SqlConnection dwCn = MsSqlUtils.WaitForSqlConnection(App.Instance.Connection.DwConnectString, timedOut))
             using (var db = new AppDb(appCn, "StoreTlogProcProgram"))
             {
                 ca.LoadStaticSettings();

@@ -8,7 +8,7 @@ namespace CydeRex.Common.Persistence
 {
     public static class MsSqlUtils
     {
-        public static SqlConnection WaitForSqlConnection(string connectString, Func<bool> f)
+        public static SqlConnection WaitForSqlConnection(string connectString, Func<bool> timedOut)
         {
             while (true)
             {
@@ -21,7 +21,7 @@ namespace CydeRex.Common.Persistence
                 catch (SqlException x)
                 {
                     cn.Dispose();
-                    if (f()) throw;
+                    if (timedOut()) throw;
                     Log.Warning("SQL Server not answering ({0}), retrying in 5 seconds", x.Message);
                     Thread.Sleep(5000);
                 }
