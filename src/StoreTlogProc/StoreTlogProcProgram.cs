@@ -202,7 +202,7 @@ namespace CydeRex.Store
                 var bytesInFile = File.ReadAllBytes(ispLocalCsfPath); //read the whole file into a byte array
                 byte lsb = bytesInFile[42];
                 byte msb = bytesInFile[43];
-                int numRecords = (int)lsb + (int)msb * 256;
+                int numRecords = lsb + msb * 256;
 
                 for (int rec = 1; rec <= numRecords; rec++)
                 {
