@@ -94,8 +94,7 @@ namespace CydeRex.Store
                     return 0;
                 }
                 
-                var message = String.Format("Current Tlog: {0} [{1:n0}-bytes]", currentTlog.Name, currentTlog.Length);
-                Log.Debug(message);
+                Log.Debug(String.Format("Current Tlog: {0} [{1:n0}-bytes]", currentTlog.Name, currentTlog.Length));
 
                 var debugCopyPath = SaveDebugCopy(currentTlog);
 
